@@ -20,16 +20,17 @@ internal class Program
     /// <returns></returns>
     private static SQLiteConnection CreateConnection()
     {
-        // The database is downloaded only when missing; FolderPath must already exist or
-        // DownloadFile fails.
+        // The database is downloaded only when missing; FolderPath is created first so that
+        // DownloadFile has a folder to write into.
         if (!File.Exists(FolderPath + @"/database.db"))
         {
             Console.WriteLine("Creating database.db");
+            Directory.CreateDirectory(FolderPath);
             // download DB from the git repo
             using (WebClient client = new WebClient())
             {
                 client.DownloadFile(
-                    @"https://git.example//sample-user/Simpsons_generator/raw/branch/main/database.db",
+                    Environment.GetEnvironmentVariable("EPISODES_DB_URL") ?? @"https://git.example//sample-user/Simpsons_generator/raw/branch/main/database.db",
                     FolderPath + @"/database.db");
             }
         }
