@@ -39,13 +39,11 @@ internal class Program
         // Try to open the connection
         try
         {
-            // A failed open is swallowed, so the first query on this connection is where the error
-            // surfaces.
             conn.Open();
         }
         catch (Exception)
         {
-            // ignored
+            throw;
         }
 
         return conn;
@@ -68,15 +66,11 @@ internal class Program
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 Console.WriteLine("Using Windows");
-                // cmd treats an unescaped '&' as a command separator, so it is escaped with '^'
-                // before the URL reaches the shell.
-                url = url.Replace("&", "^&");
                 // Windows code using an override browser file if present
                 if (File.Exists(OverrideBrowser))
                 {
-                    // The file's whole text is used as the browser executable path, including any
-                    // trailing newline.
-                    string _browser = File.ReadAllText(OverrideBrowser);
+                    // The file's text, without surrounding whitespace, is the browser executable path.
+                    string _browser = File.ReadAllText(OverrideBrowser).Trim();
                     Console.WriteLine("browser:   " + _browser);
                     Process.Start(new ProcessStartInfo(_browser, url)
                     {
@@ -124,10 +118,10 @@ internal class Program
     /// <returns></returns>
     private static object RunSqlQuery(SQLiteConnection conn, string query)
     {
-        SQLiteCommand command = conn.CreateCommand();
+        using SQLiteCommand command = conn.CreateCommand();
         command.CommandText = query;
 
-        SQLiteDataReader command_reader = command.ExecuteReader();
+        using SQLiteDataReader command_reader = command.ExecuteReader();
         if (command_reader.Read())
         {
             // Queries must alias their single value as "result"; only the first row is read.
@@ -145,7 +139,7 @@ internal class Program
     /// <param name="episode">Watched episode nr</param>
     private static void SaveIntoDatabase(SQLiteConnection conn, int season, int episode)
     {
-        SQLiteCommand set_seen = conn.CreateCommand();
+        using SQLiteCommand set_seen = conn.CreateCommand();
         string set_seen_query = $"update episodes set seen=1 WHERE season = {season} and episode = {episode}";
 
         set_seen.CommandText = set_seen_query;
@@ -181,10 +175,16 @@ internal class Program
                 Console.WriteLine(seenEpisode);
             }
 
-            // at the end, rename file to avoid processing it every time
-            File.Move(filePath, filePath + "_converted.csv");
+            // at the end, rename file to avoid processing it every time, replacing an earlier one
+            File.Move(filePath, filePath + "_converted.csv", true);
         }
 
+
+        if (Convert.ToInt32(RunSqlQuery(conn, "SELECT COUNT() as result FROM episodes WHERE seen = 0;")) == 0)
+        {
+            Console.WriteLine("all episodes watched");
+            return;
+        }
 
         bool done = false;
         do

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Simpsons_generator.Tests;
@@ -30,10 +31,15 @@ public class ProgramTests
         }
 
         using Process process = Process.Start(start);
-        string output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, output);
-        return output;
+        Task<string> output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(30000))
+        {
+            process.Kill();
+            Assert.Fail("still running after 30 s");
+        }
+
+        Assert.True(process.ExitCode == 0, output.Result);
+        return output.Result;
     }
 
     /// <summary>
@@ -75,6 +81,15 @@ public class ProgramTests
         Assert.True(File.Exists(Path.Combine(folder, "episodes-watched.csv_converted.csv")));
         Assert.Contains("browser opened https://example.com/episodes/s03e02", output);
         Assert.Equal(9, SeenUrls(database).Count);
+
+        // A second export replaces the earlier converted file, and with every episode watched
+        // the program stops instead of picking forever.
+        File.WriteAllLines(Path.Combine(folder, "episodes-watched.csv"), new[] { "watched-on-season-3-episode-2" });
+        output = Run(configHome, null);
+
+        Assert.False(File.Exists(Path.Combine(folder, "episodes-watched.csv")));
+        Assert.Contains("all episodes watched", output);
+        Assert.DoesNotContain("browser opened", output);
     }
 
     [Fact]
