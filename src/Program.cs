@@ -35,7 +35,7 @@ internal class Program
             }
         }
 
-        SQLiteConnection conn = new SQLiteConnection(("Data Source=" + FolderPath + @"/database.db;Version=3;New=True;Compress=True;"));
+        SQLiteConnection conn = new SQLiteConnection("Data Source=" + FolderPath + @"/database.db;Version=3;New=True;Compress=True;");
         // Try to open the connection
         try
         {
