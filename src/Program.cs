@@ -219,7 +219,7 @@ internal class Program
             {
                 done = true;
                 Console.WriteLine("already watched");
-            };
+            }
         } while (done);
 
         // send the message to the default browser
